@@ -145,7 +145,7 @@ namespace SpaceSim.Setup {
      File.Move(f, into);
     }
     string version = Path.Combine(folder, VersionFile);
-    if (!File.Exists(version)) File.WriteAllText(version, manifest.Build + "\n");
+    File.WriteAllText(version, manifest.Build + "\n");
     string stale = Path.Combine(folder, "update");  //!< left over from the game's earlier update designs
     if (Directory.Exists(stale)) Directory.Delete(stale, true);
    }
