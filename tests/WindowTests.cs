@@ -129,7 +129,7 @@ namespace SpaceSim.Setup.Tests
             window.Click("_play");
             Assert.True(window.Closed);
             var played = Path.Combine(folder, "played.txt");
-            for (var i = 0; i < 200 && !File.Exists(played); i++) Thread.Sleep(50);
+            for (var i = 0; i < 200 && !(File.Exists(played) && File.ReadAllText(played).EndsWith("\n")); i++) Thread.Sleep(50);
             Assert.Equal("played in " + folder + "\n", File.ReadAllText(played));
         }
     }
