@@ -78,7 +78,8 @@ namespace SpaceSim.Setup.Tests
 
         public void Dispose()
         {
-            if (!_closed.IsSet) On(() => { Form.Close(); return 0; });
+            // Not waited on: a question the close may ask must not hold up the tests.
+            if (!_closed.IsSet) Form.BeginInvoke(new Action(Form.Close));
             _closed.Wait(30000);
         }
     }
