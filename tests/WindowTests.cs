@@ -38,7 +38,7 @@ namespace SpaceSim.Setup.Tests
             var folder = site.Folder("game");
             Install(folder, site.Publish(site.Zip("1.0", "SpaceSimulator/SpaceSimulator.exe", "SpaceSimulator/data/a.pck")));
             Assert.Equal("1.0", Installation.InstalledBuild(folder));
-            Assert.True(File.Exists(Path.Combine(folder, "data", "a.pck")), "the holder folder stays");
+            Assert.True(File.Exists(Path.Combine(folder, "data", "a.pck")), "the holder folder was kept");
             Assert.True(File.Exists(Path.Combine(folder, Installation.SetupExe)));
             File.WriteAllText(Path.Combine(folder, "settings.cfg"), "mine");
             Directory.CreateDirectory(Path.Combine(folder, "update"));
@@ -46,7 +46,7 @@ namespace SpaceSim.Setup.Tests
             Install(folder, site.Publish(site.Zip("2.0", "SpaceSimulator.exe", "data/b.pck")));
             Assert.Equal("2.0", Installation.InstalledBuild(folder));
             Assert.Equal("2.0 SpaceSimulator.exe", File.ReadAllText(Path.Combine(folder, Installation.GameExe)));
-            Assert.False(File.Exists(Path.Combine(folder, "data", "a.pck")), "the old build's folder stays");
+            Assert.False(File.Exists(Path.Combine(folder, "data", "a.pck")), "the old build's data folder was kept");
             Assert.True(File.Exists(Path.Combine(folder, "settings.cfg")));
             Assert.False(Directory.Exists(Path.Combine(folder, "update")));
             Assert.False(Directory.Exists(Path.Combine(folder, "setup-tmp")));
