@@ -45,9 +45,11 @@ namespace SpaceSim.Setup.Tests
 
         public Uri Publish(Manifest build)
         {
-            File.WriteAllText(Folder("SpaceSimulator.json"), $"{{\"build\":\"{build.Build}\",\"file\":\"{build.File}\",\"size\":{build.Size},\"sha256\":\"{build.Sha256}\"}}");
+            File.WriteAllText(Folder("SpaceSimulator.json"), Json(build));
             return Url;
         }
+
+        public static string Json(Manifest build) => $"{{\"build\":\"{build.Build}\",\"file\":\"{build.File}\",\"size\":{build.Size},\"sha256\":\"{build.Sha256}\"}}";
 
         /// <summary>A folder with this build installed in it.</summary>
         public string Installed(string name, string build)

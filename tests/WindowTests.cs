@@ -102,7 +102,7 @@ namespace SpaceSim.Setup.Tests
         static void Serve(HttpListener http)
         {
             const int size = 20000000;
-            var manifest = Encoding.UTF8.GetBytes($"{{\"build\":\"1.0\",\"file\":\"SpaceSimulator-1.0.zip\",\"size\":{size}}}");
+            var manifest = Encoding.UTF8.GetBytes(Site.Json(new Manifest("1.0", "SpaceSimulator-1.0.zip", size, "")));
             var chunk = new byte[4096];
             while (http.IsListening)
             {
