@@ -110,7 +110,9 @@ namespace SpaceSim.Setup
             using var dialog = new FolderBrowserDialog { Description = "Where to install SpaceSimulator? (a SpaceSimulator folder is made in it)" };
             dialog.SelectedPath = Directory.Exists(Folder) ? Folder : Path.GetDirectoryName(Installation.DefaultFolder);
             if (dialog.ShowDialog(this) != DialogResult.OK) return;
-            var folder = dialog.SelectedPath.TrimEnd('\\');
+            var folder = dialog.SelectedPath;
+            // A drive root keeps its backslash: "C:" alone is that drive's current folder.
+            if (folder != Path.GetPathRoot(folder)) folder = folder.TrimEnd('\\');
             // A chosen parent folder gets a SpaceSimulator subfolder, unless it already is one or
             // already holds the game.
             _folder.Text = Path.GetFileName(folder).Equals("SpaceSimulator", StringComparison.OrdinalIgnoreCase) || File.Exists(Path.Combine(folder, "SpaceSimulator.exe"))
@@ -208,8 +210,8 @@ namespace SpaceSim.Setup
                 _stop = null;
                 _bar.Style = ProgressBarStyle.Blocks;
                 // A close asked for during the install happens only now, after the worker has
-                // stopped.
-                if (_closeWhenStopped) { Close(); return; }
+                // stopped; in silent mode it is a failure.
+                if (_closeWhenStopped) { Finish(1, "Install cancelled."); Close(); return; }
                 // Cancellation can show up as a cancelled task, a wrapped
                 // OperationCanceledException, or just a set token.
                 if (t.IsCanceled || t.Exception?.InnerException is OperationCanceledException || stop.IsCancellationRequested)
@@ -276,8 +278,9 @@ namespace SpaceSim.Setup
 
         void OnClosing(object sender, FormClosingEventArgs e)
         {
-            // A null _stop means no install is running, so the window closes normally.
-            if (_stop == null) return;
+            // A null _stop means no install is running, so the window closes normally; in silent
+            // mode, a close while the manifest is read is a failure too.
+            if (_stop == null) { if (_yes && _busy) { ExitCode = 1; Program.Fail("Install cancelled.", true); } return; }
             if (!_yes && MessageBox.Show(this, "Cancel the install?", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) { e.Cancel = true; return; }
             // Let the install stop by itself; the window closes once it has.
             e.Cancel = true;

@@ -95,6 +95,7 @@ namespace SpaceSim.Setup.Tests
             window.WaitFor("Downloading");
             window.On(() => { window.Form.Close(); return 0; });
             Assert.True(window.Closed);
+            Assert.Equal(1, window.Form.ExitCode);
             Assert.Empty(Directory.GetFileSystemEntries(folder));
         }
 
