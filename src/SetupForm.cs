@@ -210,8 +210,8 @@ namespace SpaceSim.Setup
                 _stop = null;
                 _bar.Style = ProgressBarStyle.Blocks;
                 // A close asked for during the install happens only now, after the worker has
-                // stopped; in silent mode it is a failure.
-                if (_closeWhenStopped) { Finish(1, "Install cancelled."); Close(); return; }
+                // stopped.
+                if (_closeWhenStopped) { Close(); return; }
                 // Cancellation can show up as a cancelled task, a wrapped
                 // OperationCanceledException, or just a set token.
                 if (t.IsCanceled || t.Exception?.InnerException is OperationCanceledException || stop.IsCancellationRequested)
@@ -278,9 +278,10 @@ namespace SpaceSim.Setup
 
         void OnClosing(object sender, FormClosingEventArgs e)
         {
-            // A null _stop means no install is running, so the window closes normally; in silent
-            // mode, a close while the manifest is read is a failure too.
-            if (_stop == null) { if (_yes && _busy) { ExitCode = 1; Program.Fail("Install cancelled.", true); } return; }
+            // In silent mode, a close before the install is done is a failure.
+            if (_yes && _busy && !_closeWhenStopped) { ExitCode = 1; Program.Fail("Install cancelled.", true); }
+            // A null _stop means no install is running, so the window closes normally.
+            if (_stop == null) return;
             if (!_yes && MessageBox.Show(this, "Cancel the install?", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) { e.Cancel = true; return; }
             // Let the install stop by itself; the window closes once it has.
             e.Cancel = true;
