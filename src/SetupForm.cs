@@ -86,14 +86,14 @@ namespace SpaceSim.Setup
             _folder.Text = folder;
             // Editing the folder re-checks what is installed there and whether the folder is
             // usable.
-            _folder.TextChanged += (_, _) => Refresh();
+            _folder.TextChanged += (_, _) => ShowState();
             _browse.Click += (_, _) => Browse();
             _install.Click += (_, _) => Install();
             _play.Click += (_, _) => Play();
             _close.Click += (_, _) => Close();
             Shown += (_, _) => ReadManifest();
             FormClosing += OnClosing;
-            Refresh();
+            ShowState();
         }
 
         string Folder => _folder.Text.Trim();
@@ -125,7 +125,7 @@ namespace SpaceSim.Setup
             _manifest = null;
             _manifestError = null;
             _busy = true;
-            Refresh();
+            ShowState();
             _status.Text = "Looking for the newest version…";
             // The continuation runs on the UI thread, so controls and fields are touched only
             // there.
@@ -134,7 +134,7 @@ namespace SpaceSim.Setup
                 _busy = false;
                 if (t.Exception != null) _manifestError = (t.Exception.InnerException ?? t.Exception).Message;
                 else _manifest = t.Result;
-                Refresh();
+                ShowState();
                 // Silent mode starts the install as soon as the manifest is known, or exits with 1
                 // if it couldn't be read.
                 if (_yes)
@@ -145,7 +145,7 @@ namespace SpaceSim.Setup
             }, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
-        void Refresh()
+        void ShowState()
         {
             if (_busy)
             {
@@ -194,7 +194,7 @@ namespace SpaceSim.Setup
             }
 
             _busy = true;
-            Refresh();
+            ShowState();
             _close.Text = "Cancel";
             _bar.Value = 0;
             _stop = new CancellationTokenSource();
@@ -217,14 +217,14 @@ namespace SpaceSim.Setup
                 if (t.IsCanceled || t.Exception?.InnerException is OperationCanceledException || stop.IsCancellationRequested)
                 {
                     _bar.Value = 0;
-                    Refresh();
+                    ShowState();
                     _status.Text = "Install cancelled.";
                     return;
                 }
                 if (t.Exception != null)
                 {
                     var message = (t.Exception.InnerException ?? t.Exception).Message;
-                    Refresh();
+                    ShowState();
                     _status.Text = "The install failed: " + message;
                     // Finish does nothing outside silent mode, so the window stays open showing
                     // the error.
@@ -232,7 +232,7 @@ namespace SpaceSim.Setup
                     return;
                 }
                 _bar.Value = _bar.Maximum;
-                Refresh();
+                ShowState();
                 _status.Text = "SpaceSimulator " + manifest.Build + " is installed. It is in the Start menu" + (desktop ? " and on the desktop." : ".");
                 if (_yes) Finish(0, "installed " + manifest.Build + " into " + folder);
                 else { if (_launch.Checked) Play(); }
