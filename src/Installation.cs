@@ -125,9 +125,8 @@ namespace SpaceSim.Setup {
     string unpacked = Path.Combine(work, "new");
     ZipFile.ExtractToDirectory(zip, unpacked); File.Delete(zip);
     //!< An archive root inside a folder is a holder, not the game's files.
-    string tree;
     string[] holders = Directory.GetDirectories(unpacked);
-    tree = (holders != null && holders.Length == 1 && Directory.GetFiles(unpacked).Length == 0) ? holders[0] : unpacked;
+    string tree = (holders.Length == 1 && Directory.GetFiles(unpacked).Length == 0) ? holders[0] : unpacked;
     if (!File.Exists(Path.Combine(tree, GameExe)))
      throw new InvalidDataException("No " + GameExe + " in " + manifest.File + ".");
     stop.ThrowIfCancellationRequested();
@@ -144,8 +143,7 @@ namespace SpaceSim.Setup {
      if (File.Exists(into)) File.Delete(into);
      File.Move(f, into);
     }
-    string version = Path.Combine(folder, VersionFile);
-    File.WriteAllText(version, manifest.Build + "\n");
+    File.WriteAllText(Path.Combine(folder, VersionFile), manifest.Build + "\n");
     string stale = Path.Combine(folder, "update");  //!< left over from the game's earlier update designs
     if (Directory.Exists(stale)) Directory.Delete(stale, true);
    }
