@@ -50,14 +50,14 @@ namespace SpaceSim.Setup
 
         static int Uninstall(string folder, bool yes, int? after)
         {
-            // The uninstall runs from a copy of ourselves: the installed SpaceSimulator.exe is
+            // The uninstall runs from a copy of ourselves: the installed SpaceSimulator-Setup.exe is
             // the same file, and a file can't delete itself. [after] is the parent's pid:
             // wait for it to leave, so the file is free.
             var waited = after.HasValue;
             var home = Path.GetDirectoryName(Self);
             // With no --dir, a Setup sitting next to SpaceSimulator.exe uninstalls its own folder;
             // otherwise the registered one is used.
-            if (folder == null) folder = File.Exists(Path.Combine(home, "SpaceSimulator.exe")) ? home : Installation.RegisteredFolder();
+            if (folder == null) folder = File.Exists(Path.Combine(home, Installation.GameExe)) ? home : Installation.RegisteredFolder();
             if (folder == null) { Fail("SpaceSimulator isn't installed.", yes); return 1; }
             // Normalised without a trailing backslash so the prefix test below can append exactly
             // one.

@@ -115,8 +115,8 @@ namespace SpaceSim.Setup
             if (folder != Path.GetPathRoot(folder)) folder = folder.TrimEnd('\\');
             // A chosen parent folder gets a SpaceSimulator subfolder, unless it already is one or
             // already holds the game.
-            _folder.Text = Path.GetFileName(folder).Equals("SpaceSimulator", StringComparison.OrdinalIgnoreCase) || File.Exists(Path.Combine(folder, "SpaceSimulator.exe"))
-                ? folder : Path.Combine(folder, "SpaceSimulator");
+            _folder.Text = Path.GetFileName(folder).Equals(Installation.Name, StringComparison.OrdinalIgnoreCase) || File.Exists(Path.Combine(folder, Installation.GameExe))
+                ? folder : Path.Combine(folder, Installation.Name);
         }
 
         // The manifest comes first: it names the newest build and its size.
