@@ -164,7 +164,7 @@ namespace SpaceSim.Setup
                 _install.Text = "Retry";
                 // During the first read there is nothing to retry yet, so the button stays off
                 // until an error is known.
-                _install.Enabled = _manifestError != null; // retry only once reading has failed
+                _install.Enabled = _manifestError != null;
                 if (_manifestError != null) _status.Text = "Couldn't read the newest version (" + _manifestError + "). Check the connection, then retry." + (installed == null ? "" : "\nInstalled here: " + installed + ".");
                 return;
             }
